@@ -1,0 +1,12 @@
+namespace WelmeDor.Exceptions
+{
+	/// <summary>
+	/// Base class for every exception this library throws.
+	/// </summary>
+	public class WelmeDorException : Exception
+	{
+		public WelmeDorException() : base() { }
+		public WelmeDorException(string message) : base(message) { }
+		public WelmeDorException(string message, Exception innerException) : base(message, innerException) { }
+	}
+}

@@ -1,0 +1,9 @@
+namespace WelmeDor
+{
+	/// <summary>
+	/// This enum has no members.
+	/// </summary>
+	public enum SerialNumberModuleType
+	{
+	}
+}

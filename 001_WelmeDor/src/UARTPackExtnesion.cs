@@ -1,0 +1,91 @@
+using FTD2XX_NET;
+using WelmeDor.Exceptions;
+
+namespace WelmeDor
+{
+	public static class UARTPackExtnesion
+	{
+		public static void ThrowIfFTDIIsNotOK(this FTDI.FT_STATUS status)
+		{
+			var results = status switch
+			{
+				FTDI.FT_STATUS.FT_OK => (DriverException: (Exception)null, IsCritical: false),
+				FTDI.FT_STATUS.FT_DEVICE_NOT_FOUND => (new WelmeDorException("Zenlalia device is disconnected"), true),
+				_ => (new FTDIException("Zenlalia device connection error"), false)
+			};
+
+			if (results.DriverException != null)
+			{
+				if (results.IsCritical == true)
+					throw new FTDICriticalException("Zenlalia device connection critical error", new Exception(status.ToString()));
+				else
+					throw new FTDIException("Zenlalia device connection error", new Exception(status.ToString()));
+			}
+		}
+
+		public static void ThrowIfZenlaliaIsNotOK(this StatusCode status, string actionDescription, Command command)
+		{
+			var results = status switch
+			{
+				StatusCode.EA_OK => (ZenlaliaException: (Exception)null, IsSuccess: true),
+				StatusCode.EA_INVALID_DATA => (ZenlaliaException: (Exception)null, IsSuccess: false),
+				_ => (ZenlaliaException: new ZenlaliaAnswerNotOkException($"Zenlalia device response is not equal {status.MatchOkCode(command)}", status), IsSuccess: false),
+			};
+
+			if (!results.IsSuccess)
+			{
+				throw results.ZenlaliaException;
+			}
+
+			
+		}
+
+		public static StatusCode MatchOkCode(this Command command)
+		{
+			return StatusCode.EA_OK.MatchOkCode(command);
+		}
+
+		/// <summary>
+		/// The expected OK code joins command+1 with (command%3)+1 as hex digits; for C_GETVER 0xC6
+		/// this gives "C7" and "01", so 0xC701.
+		/// </summary>
+		public static StatusCode MatchOkCode(this StatusCode status, Command command)
+		{
+			var statusByte = (int)status;
+			if (statusByte == 0x80)
+				return StatusCode.EA_INVALID_DATA;
+
+			// A status byte of 0x80 always maps to EA_INVALID_DATA.
+			var commandHex = ((int)command + 1).ToString("X2");
+			var responseCommandHex = (((int)command % 3) + 1).ToString("X2");
+
+			int expectedResponse = Convert.ToInt32(commandHex + responseCommandHex, 16);
+
+			if( statusByte != expectedResponse)
+				return status;
+
+			return StatusCode.EA_OK;
+		}
+
+		/// <summary>
+		/// Status is byte 3 of the reply; data runs from byte 4 up to, but not including, the final
+		/// checksum byte.
+		/// </summary>
+		public static StatusCode GetStatusCode(this byte[] response) { return (StatusCode)response.Skip(3).First(); }
+		public static byte[] GetData(this byte[] response) { return response.Skip(4).Take(response.Length - 5).ToArray(); }
+		public static byte[] GetAlignData(this Module module) { return module.Type.GetModuleBytes(); }
+		public static byte[] GetModuleBytes(this ModuleType type)
+		{
+			// Only MAIN, RS_485, BC01 and ETHERNET have boot alignment bytes; any other type
+			// throws.
+			return (byte)type switch
+			{
+				0x10 => new byte[] { 0x18, 0xC6, 0x02, 0x00 },
+				0x20 => new byte[] { 0x18, 0xC6, 0x0A, 0x00 },
+				0x30 => new byte[] { 0x18, 0xC6, 0x0C, 0x00 },
+				0x46 => new byte[] { 0x18, 0xC6, 0x0E, 0x00 },
+				_ => throw new WelmeDorException("Unknown module type")
+			};
+		}
+	}
+}

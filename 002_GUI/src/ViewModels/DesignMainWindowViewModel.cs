@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reactive.Subjects;
+using WelmeDor;
+using DynamicData;
+using GUI.Models;
+
+namespace GUI.ViewModels;
+
+public class DesignMainWindowViewModel : MainWindowViewModel
+{
+    public DesignMainWindowViewModel()
+    {
+        // Listed modules are stamped with today's date, while most firmware images carry fixed
+        // dates.
+        var items = new List<Module>() { new SerialNumberModule(ModuleType.ZENLALIA,"0001111",1,1,DateOnly.FromDateTime(DateTime.Now)), new EthernetModule(EthernetModuleType.EthernetModuleUTP,null,3,2,DateOnly.FromDateTime(DateTime.Now)), new Module(ModuleType.DIP485,2,3,DateOnly.FromDateTime(DateTime.Now)),new SerialNumberModule(ModuleType.ZenlaliaControllerFromSerial,"000222",1,1,DateOnly.FromDateTime(DateTime.Now))};
+        // Each First call throws InvalidOperationException if no module in items has that type, so
+        // every lookup needs a matching entry in items. The last item has no firmware, and the
+        // DIP485 firmware reuses the listed module instance itself rather than a separate copy.
+        Modules.AddRange(new List<ModuleItem>()
+        {
+            new ModuleItem(items.First(m=>m.Type == ModuleType.ZENLALIA), new HexFirmware(new SerialNumberModule(ModuleType.ZENLALIA,"0001111",1,1,new DateOnly(2011,1,1)),null)),
+            new ModuleItem(items.First(m=>m.Type == ModuleType.EthernetModule), new HexFirmware(new EthernetModule(EthernetModuleType.EthernetModuleUTP,null, 3, 2,  new DateOnly(2025,2,2)),null)),
+            new ModuleItem(items.First(m=>m.Type == ModuleType.DIP485), new HexFirmware(items.First(m=>m.Type == ModuleType.DIP485),null)),
+            new ModuleItem(items.First(m=>m.Type == ModuleType.ZenlaliaControllerFromSerial), null)
+        });
+    }
+}
