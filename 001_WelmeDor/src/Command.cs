@@ -16,6 +16,12 @@ namespace WelmeDor
 		EC_BOOT_SELECTBOOT = 0xD2, EC_BOOT_SOFT_RESET = 0xDE,
 
 
-		EC_BOOTLOAD_ERASE = 0x96, EC_BOOTLOAD_WRITE = 0x98
+		EC_BOOTLOAD_ERASE = 0x96, EC_BOOTLOAD_WRITE = 0x98,
+		EC_BOOT_COUNT = 0xF4,
+		/// <summary>
+		/// EC_VER is an alias with the same byte value as C_GETVER, so a switch on Command cannot
+		/// list both.
+		/// </summary>
+		EC_VER = C_GETVER
 	}
 }

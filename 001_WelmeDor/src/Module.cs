@@ -3,7 +3,7 @@ using HexParser;
 
 namespace WelmeDor
 {
-	public class Module
+	public partial class Module
 	{
 		/// <summary>
 		/// Type of the module 
@@ -22,23 +22,6 @@ namespace WelmeDor
 		/// </summary>
 		public ModuleSpecification Specification { get; private set; }
 
-		public Module (ModuleType type, byte[] versionData)
-		{
-			// 2171 / 8 is 271 in integer division, so version data must be exactly 271 bytes long.
-			var byteLen = 2171 / 8;
-			if (versionData.Length != byteLen)
-				throw new UARTException($"UART response length is not equal expected response length ({byteLen})");
-
-			Type = type;
-			Specification = ModuleSpecifications.GetSpecification(type);
-			var strArr = BitConverter.ToString(versionData).Split("-");
-		
-			// Versions are little-endian 16-bit values: bytes 3-4 hold the main version and bytes
-			// 6-7 the full version.
-			MainVersion = (Convert.ToByte(strArr[4], 16) << 8) + Convert.ToByte(strArr[3], 16);
-			FullVersion = (Convert.ToByte(strArr[7], 16) << 8) + Convert.ToByte(strArr[6], 16);
-		}
-
 		public Module(ModuleType type, int mainVersion, int fullVersion)
 		{
 			Type = type;
@@ -47,7 +30,6 @@ namespace WelmeDor
 			MainVersion = mainVersion;
 		}
 
-		public Module(ModuleType type, int mainVersion, int fullVersion, DateOnly date) : this(type, mainVersion, fullVersion) { Date = date; }
 
 		/// <summary>
 		/// Modules built from device data keep this default date, and compatibility checks compare

@@ -2,16 +2,13 @@ using WelmeDor.Exceptions;
 
 namespace WelmeDor
 {
-	public class ModuleSpecification
+	public partial class ModuleSpecification
 	{
-		public MemoryRange BaseMemoryRange { get; private set; }
-		public MemoryRange? EthernetBootMemoryRange { get; private set; }
-		public MemoryRange BootloadMemoryRange { get; private set; }
 		public uint BaseMemoryPages { get; private set; }
-		public int BootReadWriteDataSize { get; private set; }
 
 		//2 for ATMEGA32 MCU, 3 for ATMEGA128
-		public int InstructionWordLength { get; private set; }
+
+		public ModuleSpecification() { }
 
 		public ModuleSpecification(MemoryRange baseMemoryRange, MemoryRange? ethernetBootMemoryRange, MemoryRange bootloadMemoryRange, uint memoryPages, int readSize)
 		{

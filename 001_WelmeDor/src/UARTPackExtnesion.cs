@@ -3,7 +3,7 @@ using WelmeDor.Exceptions;
 
 namespace WelmeDor
 {
-	public static class UARTPackExtnesion
+	public static partial class UARTPackExtnesion
 	{
 		public static void ThrowIfFTDIIsNotOK(this FTDI.FT_STATUS status)
 		{
@@ -21,28 +21,6 @@ namespace WelmeDor
 				else
 					throw new FTDIException("Zenlalia device connection error", new Exception(status.ToString()));
 			}
-		}
-
-		public static void ThrowIfZenlaliaIsNotOK(this StatusCode status, string actionDescription, Command command)
-		{
-			var results = status switch
-			{
-				StatusCode.EA_OK => (ZenlaliaException: (Exception)null, IsSuccess: true),
-				StatusCode.EA_INVALID_DATA => (ZenlaliaException: (Exception)null, IsSuccess: false),
-				_ => (ZenlaliaException: new ZenlaliaAnswerNotOkException($"Zenlalia device response is not equal {status.MatchOkCode(command)}", status), IsSuccess: false),
-			};
-
-			if (!results.IsSuccess)
-			{
-				throw results.ZenlaliaException;
-			}
-
-			
-		}
-
-		public static StatusCode MatchOkCode(this Command command)
-		{
-			return StatusCode.EA_OK.MatchOkCode(command);
 		}
 
 		/// <summary>
@@ -67,13 +45,6 @@ namespace WelmeDor
 			return StatusCode.EA_OK;
 		}
 
-		/// <summary>
-		/// Status is byte 3 of the reply; data runs from byte 4 up to, but not including, the final
-		/// checksum byte.
-		/// </summary>
-		public static StatusCode GetStatusCode(this byte[] response) { return (StatusCode)response.Skip(3).First(); }
-		public static byte[] GetData(this byte[] response) { return response.Skip(4).Take(response.Length - 5).ToArray(); }
-		public static byte[] GetAlignData(this Module module) { return module.Type.GetModuleBytes(); }
 		public static byte[] GetModuleBytes(this ModuleType type)
 		{
 			// Only MAIN, RS_485, BC01 and ETHERNET have boot alignment bytes; any other type

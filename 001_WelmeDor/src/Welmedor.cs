@@ -6,18 +6,7 @@ using System.Linq;
 
 namespace WelmeDor
 {
-    public enum Operation
-    {
-        READ_BASE,
-        READ_ETHERNETBOOT,
-        ERASE_BASE,
-        ERASE_BOOTLOAD,
-        ERASE_ETHERNETBOOT,
-        WRITE_BASE,
-        WRITE_BOOTLOAD,
-        WRITE_ETHERNETBOOT
-    }
-    static class UARTPackExtnesion
+    static partial class UARTPackExtnesion
     {
         /// <summary>
         /// Byte 1 of a packet holds its length count. Callers must pass at least two bytes, or the
@@ -37,10 +26,6 @@ namespace WelmeDor
             else return packet[5..(packet.GetByteCount() - 1)];
         }
 
-        public static void ThrowIfFTDIIsNotOK(this FTDI.FT_STATUS status)
-        {
-            if (status != FTDI.FT_STATUS.FT_OK) throw new Exceptions.FTDICriticalException(status);
-        }
         /// <summary>
         /// Each command has its own success code, so a plain EA_OK check would reject valid replies
         /// to C_GETVER, C_GETSN and similar commands.
@@ -69,7 +54,7 @@ namespace WelmeDor
         /// Returns a one-byte buffer only for EC-type Ethernet modules and measuring boards above
         /// major version 1, and null otherwise, so callers must handle null.
         /// </summary>
-        public static byte[]? GetAlignData(Module module)
+        public static byte[]? GetAlignData(this Module module)
         {
             byte[]? data = null;
             if (module.Type == ModuleType.ETHERNET)
@@ -86,7 +71,7 @@ namespace WelmeDor
         }
     }
 
-    public class HexFirmware
+    public partial class HexFirmware
     {
         public HexFirmware(Module module, MemoryStream ms)
         {
@@ -127,7 +112,7 @@ namespace WelmeDor
         }
     }
 
-    public class Module
+    public partial class Module
     {
         /// <summary>
         /// versionInfo must hold at least 5 BCD bytes: major, minor, day, month, and the year
@@ -153,11 +138,9 @@ namespace WelmeDor
             if (majorVersion != 0) Specification = GetSpecification();
         }
 
-        public ModuleType Type { get; }
         public int MajorVersion { get; }
         public int MinorVersion { get; }
         public DateOnly FirmwareDate { get; }
-        public ModuleSpecification Specification { get; private set; }
 
         private ModuleSpecification GetSpecification()
         {
@@ -174,7 +157,7 @@ namespace WelmeDor
         protected int ParseBCD(byte data) => ((data & 0xF0) >> 4) * 10 + (data & 0x0F);
     }
 
-    public class SerialNumberModule : Module
+    public partial class SerialNumberModule : Module
     {
         public SerialNumberModule(ModuleType type, byte[] serialInfo, byte[] versionInfo) : base(type, versionInfo)
         {
@@ -187,11 +170,9 @@ namespace WelmeDor
         {
             SerialNumber = serialNumber;
         }
-
-        public string SerialNumber { get; }
     }
 
-    public class EthernetModule : SerialNumberModule
+    public partial class EthernetModule : SerialNumberModule
     {
         public EthernetModule(byte[] serialInfo, byte[] versionInfo) : base(ModuleType.ETHERNET, serialInfo, versionInfo)
         {
@@ -207,7 +188,7 @@ namespace WelmeDor
         public EthernetModuleType EthernetModuleType { get; }
     }
 
-    public class ModuleSpecification
+    public partial class ModuleSpecification
     {
         /// <summary>
         /// This list is public and mutable, and GetSpecification searches it in order, so
@@ -270,75 +251,38 @@ namespace WelmeDor
         /// </summary>
         public MemoryRange? EthernetBootMemoryRange { get; init; }
 
-        public int BaseMemoryPages { get; init; }
         public int BootReadWriteDataSize { get; init; }
         public int InstructionWordLength { get; init; }
 
         public int ApplicableVersion { get; init; }
-    }
-    public struct MemoryRange
-    {
-        public MemoryRange(uint start, uint end)
-        {
-            Start = start;
-            End = end;
-        }
-
-        public readonly uint Start;
-        public readonly uint End;
-        /// <summary>
-        /// End is inclusive, so 0x00000000 to 0x00051FFF gives 0x52000 bytes. A range with End
-        /// below Start wraps around uint.
-        /// </summary>
-        public uint Size => End - Start + 1;
-    }
-
-    public enum HexAbarMark
-    {
-        ABAR_MODULE,
-        ABAR_VERSION,
-        ABAR_DATE
     }
     internal enum SystemConstants : byte
     {
         START = 0xAA
     }
 
-    internal enum Command : byte
-    {
-        C_GETSN = 0xC2,
-        C_DM_FIND = 0xC5,
-        C_SERVREG = 0xD0,
-        EC_BOOT_IN = 0xF2,
-        EC_BOOT_OUT = 0xF3,
-        EC_BOOT_COUNT = 0xF4,
-        EC_BOOT_READ = 0xF5,
-        EC_BOOT_ERASE = 0xF6,
-        EC_BOOT_WRITE = 0xF7,
-        EC_BOOTLOAD_ERASE = 0xF9,
-        EC_BOOTLOAD_WRITE = 0xFA,
-        EC_BOOT_SELECTBOOT = 0xFB,
-        C_GETVER = 0xF8,
-        /// <summary>
-        /// EC_VER is an alias with the same byte value as C_GETVER, so a switch on Command cannot
-        /// list both.
-        /// </summary>
-        EC_VER = C_GETVER
-    }
-
     public enum StatusCode : byte
     {
         EA_CANCEL = 0x00,
+        //OK statuses
         EA_OK = 0x01,
         EA_ERR = 0x02,
         EA_VER = 0x8F,
         EA_BOOT_READ = 0x5F,
         EA_BOOTLOAD_ERASE = 0x9F,
         A_SN = 0x2c,
+        /// <summary>
+        /// Statuses here are compared against values built by MatchOkCode.
+        /// </summary>
+        EA_INVALID_DATA = 0x0080, EA_WRITE_ERROR = 0x0095, EA_BE_CHECK = 0x0098,
+        EA_TEST_MODE = 0x00A0, EA_SERVICE_MODE = 0x00A8, EA_FSR = 0x00B8,
     }
 
     public enum ModuleType : byte
     {
+        /// <summary>
+        /// These values are sent as the FROM byte of a frame.
+        /// </summary>
         MAIN = 0x00,
         BC01 = 0x01,
         RS_485 = 0x02,
@@ -348,13 +292,10 @@ namespace WelmeDor
     }
     public enum EthernetModuleType : byte
     {
+        /// <summary>
+        /// Parsed by name from hex files.
+        /// </summary>
         EF = 0x00,
         EC = 0x01
-    }
-    public enum MemoryArea
-    {
-        BASE = 0,
-        BOOTLOAD = 1,
-        ETHERNET_BOOT = 2
     }
 }

@@ -3,7 +3,7 @@ namespace WelmeDor.Exceptions
 	/// <summary>
 	/// Marks a lost device, which makes the memory wrappers reconnect and retry.
 	/// </summary>
-	public class FTDICriticalException : FTDIException
+	public partial class FTDICriticalException : FTDIException
 	{
 		public FTDICriticalException() : base() { }
 		public FTDICriticalException(string message) : base(message) { }

@@ -3,7 +3,7 @@ namespace WelmeDor.Exceptions
 	/// <summary>
 	/// Base class for every exception this library throws.
 	/// </summary>
-	public class WelmeDorException : Exception
+	public partial class WelmeDorException : Exception
 	{
 		public WelmeDorException() : base() { }
 		public WelmeDorException(string message) : base(message) { }

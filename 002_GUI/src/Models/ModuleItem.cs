@@ -11,7 +11,7 @@ public class ModuleItem : INotifyPropertyChanged
         private HexFirmware _hexFirmware;
         private Module _module;
 
-        public ModuleItem(Module module, HexFirmware firmware)
+        public ModuleItem(Module module, HexFirmware firmware = null)
         {
             _module = module;
             _hexFirmware = firmware;
@@ -61,9 +61,9 @@ public class ModuleItem : INotifyPropertyChanged
                 // Types without a resource key show their enum name.
                 return _module.Type switch
                 {
-                    ModuleType.ModuleBC => Application.Current.Resources["nameModuleBC"].ToString(),
-                    ModuleType.ModuleEthernet => Application.Current.Resources["nameModuleEthernet"].ToString(),
-                    ModuleType.ModuleRS485 => Application.Current.Resources["nameModuleRS485"].ToString(),
+                    ModuleType.BC01 => Application.Current.Resources["nameModuleBC"].ToString(),
+                    ModuleType.ETHERNET => Application.Current.Resources["nameModuleEthernet"].ToString(),
+                    ModuleType.RS_485 => Application.Current.Resources["nameModuleRS485"].ToString(),
                     _ => _module.Type.ToString()
                 };
             }

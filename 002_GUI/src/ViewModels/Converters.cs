@@ -32,7 +32,7 @@ namespace GUI.ViewModels
             {
                 return state switch
                 {
-                    FirmwareState.NONE => Application.Current.Resources["cellCompResultNoData"].ToString(),
+                    FirmwareState.NO => Application.Current.Resources["cellCompResultNoData"].ToString(),
                     FirmwareState.NEW => Application.Current.Resources["cellCompResultNeed"].ToString(),
                     _ => Application.Current.Resources["cellCompResultNoNeed"].ToString()
                 };
@@ -44,7 +44,7 @@ namespace GUI.ViewModels
                 // NONE gets no brush, so only NEW and other states are coloured.
                 return state switch
                 {
-                    FirmwareState.NONE => null,
+                    FirmwareState.NO => null,
                     FirmwareState.NEW => Brushes.IndianRed,
                     _ => Brushes.LightGreen
                 };

@@ -14,16 +14,16 @@ public class DesignMainWindowViewModel : MainWindowViewModel
     {
         // Listed modules are stamped with today's date, while most firmware images carry fixed
         // dates.
-        var items = new List<Module>() { new SerialNumberModule(ModuleType.ZENLALIA,"0001111",1,1,DateOnly.FromDateTime(DateTime.Now)), new EthernetModule(EthernetModuleType.EthernetModuleUTP,null,3,2,DateOnly.FromDateTime(DateTime.Now)), new Module(ModuleType.DIP485,2,3,DateOnly.FromDateTime(DateTime.Now)),new SerialNumberModule(ModuleType.ZenlaliaControllerFromSerial,"000222",1,1,DateOnly.FromDateTime(DateTime.Now))};
+        var items = new List<Module>() { new SerialNumberModule(ModuleType.MAIN,"0001111",1,1,DateOnly.FromDateTime(DateTime.Now)), new EthernetModule(EthernetModuleType.EF,null,3,2,DateOnly.FromDateTime(DateTime.Now)), new Module(ModuleType.RS_485,2,3,DateOnly.FromDateTime(DateTime.Now)),new SerialNumberModule(ModuleType.BC01,"000222",1,1,DateOnly.FromDateTime(DateTime.Now))};
         // Each First call throws InvalidOperationException if no module in items has that type, so
         // every lookup needs a matching entry in items. The last item has no firmware, and the
         // DIP485 firmware reuses the listed module instance itself rather than a separate copy.
         Modules.AddRange(new List<ModuleItem>()
         {
-            new ModuleItem(items.First(m=>m.Type == ModuleType.ZENLALIA), new HexFirmware(new SerialNumberModule(ModuleType.ZENLALIA,"0001111",1,1,new DateOnly(2011,1,1)),null)),
-            new ModuleItem(items.First(m=>m.Type == ModuleType.EthernetModule), new HexFirmware(new EthernetModule(EthernetModuleType.EthernetModuleUTP,null, 3, 2,  new DateOnly(2025,2,2)),null)),
-            new ModuleItem(items.First(m=>m.Type == ModuleType.DIP485), new HexFirmware(items.First(m=>m.Type == ModuleType.DIP485),null)),
-            new ModuleItem(items.First(m=>m.Type == ModuleType.ZenlaliaControllerFromSerial), null)
+            new ModuleItem(items.First(m=>m.Type == ModuleType.MAIN), new HexFirmware(new SerialNumberModule(ModuleType.MAIN,"0001111",1,1,new DateOnly(2011,1,1)),null)),
+            new ModuleItem(items.First(m=>m.Type == ModuleType.ETHERNET), new HexFirmware(new EthernetModule(EthernetModuleType.EF,null, 3, 2,  new DateOnly(2025,2,2)),null)),
+            new ModuleItem(items.First(m=>m.Type == ModuleType.RS_485), new HexFirmware(items.First(m=>m.Type == ModuleType.RS_485),null)),
+            new ModuleItem(items.First(m=>m.Type == ModuleType.BC01), null)
         });
     }
 }

@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive;
+using System.Reactive.Linq;
 using System.Threading.Tasks;
 
 namespace GUI.ViewModels
@@ -114,18 +115,18 @@ namespace GUI.ViewModels
                     string operationString;
                     switch (operation)
                     {
-                        case Operation.Validation:
-                        case Operation.ValidationInMemory:
+                        case Operation.VALIDATE_BASE:
+                        case Operation.VALIDATE_ETHERNETBOOT:
                             operationString = opValidation;
                             break;
-                        case Operation.Erasing:
-                        case Operation.ErasingBootload:
-                        case Operation.ErasingInMemory:
+                        case Operation.ERASE_BASE:
+                        case Operation.ERASE_BOOTLOAD:
+                        case Operation.ERASE_ETHERNETBOOT:
                             operationString = opErasing;
                             break;
-                        case Operation.Writing:
-                        case Operation.WritingBootload:
-                        case Operation.WritingInMemory:
+                        case Operation.WRITE_BASE:
+                        case Operation.WRITE_BOOTLOAD:
+                        case Operation.WRITE_ETHERNETBOOT:
                             operationString = opWriting;
                             break;
                         default:
@@ -154,8 +155,8 @@ namespace GUI.ViewModels
                 Dispatcher.UIThread.Post(() =>
                 {
                     string operationString = MatchOperationString(operation);
-                    // First() throws if no listed module has this type, which happens for Base and
-                    // APP_LOADER because FillModules leaves them out.
+                    // First() throws if no listed module has this type, which happens for PC_USB
+                    // because FillModules leaves it out.
                     InfoBlock!.Text = string.Format(infoTextTemplate, operationString, Modules.First(m => m.Module.Type == moduleType).LocalizedName, msgInProgress);
                 });
             };
@@ -170,7 +171,7 @@ namespace GUI.ViewModels
                 {
                     // In in-memory processing the module list is kept so the run can carry on; a
                     // full progress bar means the step had already finished.
-                    if (reason == ZenlaliaWorker.ConnectionLostReason.USBCableDisconnected)
+                    if (reason == ZenlaliaWorker.ConnectionLostReason.USB_DETACHED)
                     {
                         if (_worker.InMemoryProcessing)
                         {
@@ -187,7 +188,7 @@ namespace GUI.ViewModels
                             ScanCompletedImg!.IsVisible = false;
                         }
                     }
-                    else if (reason == ZenlaliaWorker.ConnectionLostReason.RebootWhenInMemoryProcessing)
+                    else if (reason == ZenlaliaWorker.ConnectionLostReason.POWER_DOWN)
                     {
                         Modules.Clear();
                         ScanCompletedImg!.IsVisible = false;
@@ -202,7 +203,7 @@ namespace GUI.ViewModels
         /// </summary>
         private async Task<Unit> ValidateFrimware(ModuleItem item)
         {
-            if (item.FirmwareState == HexFirmware.FirmwareMatchingState.NO_FIRMWARE)
+            if (item.FirmwareState == FirmwareState.NO)
             {
                 await _chooseFirmwareAlert.Handle(msgWriteNoFirmware);
                 return Unit.Default;
@@ -255,7 +256,7 @@ namespace GUI.ViewModels
 
         private async Task<Unit> WriteFirmware(ModuleItem item)
         {
-            if (item.FirmwareState == HexFirmware.FirmwareMatchingState.NO_FIRMWARE)
+            if (item.FirmwareState == FirmwareState.NO)
             {
                 await _chooseFirmwareAlert.Handle(msgWriteNoFirmware);
                 return Unit.Default;
@@ -378,21 +379,21 @@ namespace GUI.ViewModels
         {
             switch (operation)
             {
-                case Operation.Validation:
+                case Operation.VALIDATE_BASE:
                     return opValidationBase;
-                case Operation.ValidationInMemory:
+                case Operation.VALIDATE_ETHERNETBOOT:
                     return opValidationEthernetBoot;
-                case Operation.Erasing:
+                case Operation.ERASE_BASE:
                     return opErasingBase;
-                case Operation.ErasingBootload:
+                case Operation.ERASE_BOOTLOAD:
                     return opErasingBootload;
-                case Operation.ErasingInMemory:
+                case Operation.ERASE_ETHERNETBOOT:
                     return opErasingEthernetBoot;
-                case Operation.Writing:
+                case Operation.WRITE_BASE:
                     return opWritingBase;
-                case Operation.WritingBootload:
+                case Operation.WRITE_BOOTLOAD:
                     return opWritingBootload;
-                case Operation.WritingInMemory:
+                case Operation.WRITE_ETHERNETBOOT:
                     return opWritingEthernetBoot;
                 default:
                     throw new NotImplementedException();
@@ -401,9 +402,9 @@ namespace GUI.ViewModels
 
         private void FillModules()
         {
-            // Base and APP_LOADER modules are never listed, so they cannot be picked for
+            // PC_USB is not a module and is never listed, so it cannot be picked for
             // validation or writing.
-            this.Modules.AddRange(_worker.Modules.Where(m => m.Type != ModuleType.Base && m.Type != ModuleType.APP_LOADER)
+            this.Modules.AddRange(_worker.Modules.Where(m => m.Type != ModuleType.PC_USB)
                 .Select(m => new ModuleItem(m)));
         }
     }

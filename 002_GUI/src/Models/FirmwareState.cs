@@ -1,0 +1,9 @@
+namespace GUI.Models;
+
+/// <summary>
+/// The loaded firmware relative to the module: none, newer, older or the same date.
+/// </summary>
+public enum FirmwareState
+{
+    NO, NEW, OLD, SAME
+}
