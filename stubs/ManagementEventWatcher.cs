@@ -21,7 +21,12 @@ namespace System.Management
 		public void Start()
 		{
 			lock (this)
-				_timer ??= new Threading.Timer(_ => Poll(), null, 0, 100);
+			{
+				if (_timer != null)
+					return;
+				Poll();
+				_timer = new Threading.Timer(_ => Poll(), null, 100, 100);
+			}
 		}
 
 		public void Stop()

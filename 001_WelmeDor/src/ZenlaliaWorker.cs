@@ -169,22 +169,22 @@ namespace WelmeDor
 					var hexModuleRawStr = fileLines.FirstOrDefault(l => l.StartsWith(HexAbarMark.ABAR_MODULE.ToString(), true, null));
 					if (string.IsNullOrEmpty(hexModuleRawStr))
 					{
-						throw new InvalidHexFileWelmeDorException(HexAbarMark.ABAR_VERSION);
+						throw new InvalidHexFileWelmeDorException(HexAbarMark.ABAR_MODULE);
 					}
 
 					var hexModuleArr = hexModuleRawStr.Split(" ").Skip(1).ToList();
 					// The module name is parsed case-insensitively against ModuleType; an Ethernet
-					// module also needs a second token naming GSM or MBLE.
+					// module also needs a second token naming EF or EC.
 					if (!Enum.TryParse(hexModuleArr[0], true, out ModuleType hexModuleType))
 					{
-						throw new InvalidHexFileWelmeDorException(HexAbarMark.ABAR_VERSION);
+						throw new InvalidHexFileWelmeDorException(HexAbarMark.ABAR_MODULE);
 					}
 
 					if (hexModuleType == ModuleType.ETHERNET)
 					{
 						if (!Enum.TryParse(hexModuleArr[1], true, out EthernetModuleType ethernetType))
 						{
-							throw new InvalidHexFileWelmeDorException(HexAbarMark.ABAR_VERSION);
+							throw new InvalidHexFileWelmeDorException(HexAbarMark.ABAR_MODULE);
 						}
 						module = new EthernetModule(ethernetType, null, mainVer, additionalVer, hexDate);
 					}
