@@ -6,8 +6,6 @@ namespace WelmeDor
 	{
 		public uint BaseMemoryPages { get; private set; }
 
-		//2 for ATMEGA32 MCU, 3 for ATMEGA128
-
 		public ModuleSpecification() { }
 
 		public ModuleSpecification(MemoryRange baseMemoryRange, MemoryRange? ethernetBootMemoryRange, MemoryRange bootloadMemoryRange, uint memoryPages, int readSize)

@@ -252,6 +252,7 @@ namespace WelmeDor
         public MemoryRange? EthernetBootMemoryRange { get; init; }
 
         public int BootReadWriteDataSize { get; init; }
+        //2 for ATMEGA32 MCU, 3 for ATMEGA128
         public int InstructionWordLength { get; init; }
 
         public int ApplicableVersion { get; init; }
