@@ -30,10 +30,8 @@ namespace WelmeDor
 			MainVersion = mainVersion;
 		}
 
-
 		/// <summary>
-		/// Modules built from device data keep this default date, and compatibility checks compare
-		/// it with the date in the hex file.
+		/// Modules built from device data keep this default date.
 		/// </summary>
 		public DateOnly Date { get; } = DateOnly.Parse("06.03.2023");
 	}

@@ -222,8 +222,8 @@ namespace WelmeDor
 				throw new ModuleNotFoundException(type);
 
 
-			// A firmware is accepted only when its type, date and full version all match the
-			// module read from the device.
+			// A firmware is accepted only when CheckModuleCompatibility fits it to the module read
+			// from the device.
 			if (Firmwares?.Any(f => f.CheckModuleCompatibility(module)) != true)
 			{
 				throw new WelmeDorException($"Firmware for module {type} not found");
