@@ -41,7 +41,7 @@ namespace GUI.ViewModels
         public static FuncValueConverter<FirmwareState, IBrush> FirmwareColorConverter { get; } =
             new FuncValueConverter<FirmwareState, IBrush>((state) =>
             {
-                // NONE gets no brush, so only NEW and other states are coloured.
+                // NO gets no brush, so only NEW and other states are coloured.
                 return state switch
                 {
                     FirmwareState.NO => null,

@@ -49,7 +49,7 @@ namespace GUI.Views
             // again and also picks up row buttons the DataGrid creates later.
             this.WhenActivated(d => { ViewModel.CriticalInputs = this.GetVisualDescendants().OfType<Button>(); }); //passing the all buttons from main window to viewmodel
 
-            this.WhenActivated(d => { ViewModel!.BurnAlert.RegisterHandler(async interaction =>
+            this.WhenActivated(d => { d(ViewModel!.BurnAlert.RegisterHandler(async interaction =>
             {
                 var dialog = new BurnAlertWindow();
                 dialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -58,9 +58,9 @@ namespace GUI.Views
                 var result = await dialog.ShowDialog<bool>(this); // open a new window
 
                 interaction.SetOutput(result);
-            }); });
+            })); });
 
-            this.WhenActivated(d => { ViewModel!.ChooseFirmwareAlert.RegisterHandler(async interaction =>
+            this.WhenActivated(d => { d(ViewModel!.ChooseFirmwareAlert.RegisterHandler(async interaction =>
             {
                 var dialog = new InfoWindow { Message = interaction.Input.ToString()};
                 dialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -69,7 +69,7 @@ namespace GUI.Views
                 // Setting Unit as output completes the interaction so the awaiting view model can
                 // continue.
                 interaction.SetOutput(System.Reactive.Unit.Default);
-            }); });
+            })); });
         }
 
         /// <summary>
