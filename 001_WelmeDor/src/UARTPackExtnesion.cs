@@ -24,8 +24,8 @@ namespace WelmeDor
 		}
 
 		/// <summary>
-		/// The expected OK code joins command+1 with (command%3)+1 as hex digits; for C_GETVER 0xC6
-		/// this gives "C7" and "01", so 0xC701.
+		/// The expected OK code is the command's own, from MatchOkCode(Command); for C_GETVER it is
+		/// EA_VER, which maps to EA_OK.
 		/// </summary>
 		public static StatusCode MatchOkCode(this StatusCode status, Command command)
 		{
@@ -34,10 +34,7 @@ namespace WelmeDor
 				return StatusCode.EA_INVALID_DATA;
 
 			// A status byte of 0x80 always maps to EA_INVALID_DATA.
-			var commandHex = ((int)command + 1).ToString("X2");
-			var responseCommandHex = (((int)command % 3) + 1).ToString("X2");
-
-			int expectedResponse = Convert.ToInt32(commandHex + responseCommandHex, 16);
+			int expectedResponse = (int)command.MatchOkCode();
 
 			if( statusByte != expectedResponse)
 				return status;
@@ -49,12 +46,12 @@ namespace WelmeDor
 		{
 			// Only MAIN, RS_485, BC01 and ETHERNET have boot alignment bytes; any other type
 			// throws.
-			return (byte)type switch
+			return type switch
 			{
-				0x10 => new byte[] { 0x18, 0xC6, 0x02, 0x00 },
-				0x20 => new byte[] { 0x18, 0xC6, 0x0A, 0x00 },
-				0x30 => new byte[] { 0x18, 0xC6, 0x0C, 0x00 },
-				0x46 => new byte[] { 0x18, 0xC6, 0x0E, 0x00 },
+				ModuleType.MAIN => new byte[] { 0x18, 0xC6, 0x02, 0x00 },
+				ModuleType.RS_485 => new byte[] { 0x18, 0xC6, 0x0A, 0x00 },
+				ModuleType.BC01 => new byte[] { 0x18, 0xC6, 0x0C, 0x00 },
+				ModuleType.ETHERNET => new byte[] { 0x18, 0xC6, 0x0E, 0x00 },
 				_ => throw new WelmeDorException("Unknown module type")
 			};
 		}

@@ -43,6 +43,7 @@ namespace WelmeDor
 
 		private FTDI _ftdi;
 		private ManagementEventWatcher _connectionWatcher;
+		private readonly object _requestLock = new();
 
 		private IEnumerable<Module>? _modules;
 		private IEnumerable<HexFirmware>? _hexFirmwares;
@@ -76,8 +77,11 @@ namespace WelmeDor
 					{
 						// A removal event for another device is told apart by probing the main
 						// module; only a failed probe counts as this device being detached.
-						if (!worker.InMemoryProcessing && worker._ftdi.IsOpen)
-							worker.MakeRequest(ModuleType.MAIN, Command.C_GETVER);
+						// The lock keeps the probe from falling between another thread's request
+						// and its response.
+						lock (worker._requestLock)
+							if (!worker.InMemoryProcessing && worker._ftdi.IsOpen)
+								worker.MakeRequest(ModuleType.MAIN, Command.C_GETVER);
 					}
 					catch (Exception)
 					{
@@ -91,7 +95,8 @@ namespace WelmeDor
 				{
 					// During a memory operation the cached modules are kept, because the device
 					// drops off the bus on purpose while it reboots.
-					if (!worker.InMemoryProcessing)
+					// A power-down ends the operation, so the modules are read again.
+					if (!worker.InMemoryProcessing || reason == ConnectionLostReason.POWER_DOWN)
 						worker._modules = null;
 					worker._ftdi.Close();
 				};
@@ -120,11 +125,12 @@ namespace WelmeDor
 			else if (Path.GetExtension(path) == ".zip" || Path.GetExtension(path) == ".acbf")
 			{
 				var firmwares = new List<HexFirmware>();
-				var zip = ZipFile.OpenRead(path);
+				using var zip = ZipFile.OpenRead(path);
 				foreach (var file in zip.Entries.Where(e => Path.GetExtension(e.Name) == ".hex"))
 				{
 					var inputStream = new MemoryStream();
-					file.Open().CopyTo(inputStream);
+					using (var fileStream = file.Open())
+						fileStream.CopyTo(inputStream);
 					inputStream.Position = 0;
 
 					var reader = new StreamReader(inputStream);
@@ -209,54 +215,59 @@ namespace WelmeDor
 		/// <param name="type">AcvtveBarier module type</param>
 		public bool ValidateBaseMemory(ModuleType type)
 		{
-			// Set before the checks, so a missing module or missing firmware throws with the flag
-			// still true.
+			// Set before the checks and cleared in finally, so a missing module, missing firmware
+			// or failed transfer does not leave the flag true.
 			InMemoryProcessing = true;
-
-			bool isBaseValid = false;
-			//true - if fied doesent exist
-			bool? isBootValid = null;
-
-			var module = Modules?.FirstOrDefault(m => m.Type == type);
-			if (module == null)
-				throw new ModuleNotFoundException(type);
-
-
-			// A firmware is accepted only when CheckModuleCompatibility fits it to the module read
-			// from the device.
-			if (Firmwares?.Any(f => f.CheckModuleCompatibility(module)) != true)
-			{
-				throw new WelmeDorException($"Firmware for module {type} not found");
-			}
-
-			Connect();
-			SetSERVREGMode(true);
-
-			isBaseValid = MemoryOperationWrapper(ValidateBaseMemoryInternal, module, MemoryArea.BASE);
-			if (module.Type == ModuleType.ETHERNET)
-				isBootValid = MemoryOperationWrapper(ValidateBaseMemoryInternal, module, MemoryArea.ETHERNET_BOOT);
-
-			// Boot mode must be left before service mode is cleared, and the pauses give the
-			// device time to restart.
-			SetBootMode(module, false);
-			Thread.Sleep(500);
-
-			// A failure to leave service mode is ignored, since the device may already be
-			// rebooting.
 			try
 			{
-				SetSERVREGMode(false);
+				bool isBaseValid = false;
+				//true - if fied doesent exist
+				bool? isBootValid = null;
+
+				var module = Modules?.FirstOrDefault(m => m.Type == type);
+				if (module == null)
+					throw new ModuleNotFoundException(type);
+
+
+				// A firmware is accepted only when CheckModuleCompatibility fits it to the module read
+				// from the device.
+				if (Firmwares?.Any(f => f.CheckModuleCompatibility(module)) != true)
+				{
+					throw new WelmeDorException($"Firmware for module {type} not found");
+				}
+
+				Connect();
+				SetSERVREGMode(true);
+
+				isBaseValid = MemoryOperationWrapper(ValidateBaseMemoryInternal, module, MemoryArea.BASE);
+				if (module.Type == ModuleType.ETHERNET)
+					isBootValid = MemoryOperationWrapper(ValidateBaseMemoryInternal, module, MemoryArea.ETHERNET_BOOT);
+
+				// Boot mode must be left before service mode is cleared, and the pauses give the
+				// device time to restart.
+				SetBootMode(module, false);
+				Thread.Sleep(500);
+
+				// A failure to leave service mode is ignored, since the device may already be
+				// rebooting.
+				try
+				{
+					SetSERVREGMode(false);
+				}
+				catch (Exception)
+				{
+					// ignored
+				}
+
+				Thread.Sleep(3500);
+
+				// A module with no Ethernet boot area counts as valid on that part.
+				return isBaseValid && (isBootValid ?? true);
 			}
-			catch (Exception)
+			finally
 			{
-				// ignored
+				InMemoryProcessing = false;
 			}
-
-			Thread.Sleep(3500);
-			InMemoryProcessing = false;
-
-			// A module with no Ethernet boot area counts as valid on that part.
-			return isBaseValid && (isBootValid ?? true);
 		}
 
 		/// <summary>
@@ -269,74 +280,79 @@ namespace WelmeDor
 			// Order matters: erase then write the base area (and the Ethernet boot area), restart,
 			// then erase and write the bootloader, restart, and finally re-read the configuration.
 			InMemoryProcessing = true;
-
-			var module = Modules?.FirstOrDefault(m => m.Type == type);
-			if (module == null)
-				throw new ModuleNotFoundException(type);
-
-
-			if (Firmwares?.Any(f => f.CheckModuleCompatibility(module)) != true)
-			{
-				throw new WelmeDorException($"Firmware for module {type} not found");
-			}
-
-			Connect();
-			OnTraceInfoReceived("Wait Alcobarier online");
-			WaitABARIsOnline();
-
-			SetSERVREGMode(true);
-
-			MemoryOperationWrapper(EraseMemoryInternal, module, MemoryArea.BASE);
-			MemoryOperationWrapper(WriteMemoryInternal, module, MemoryArea.BASE);
-			if (module.Type == ModuleType.ETHERNET)
-			{
-				MemoryOperationWrapper(EraseMemoryInternal, module, MemoryArea.ETHERNET_BOOT);
-				MemoryOperationWrapper(WriteMemoryInternal, module, MemoryArea.ETHERNET_BOOT);
-			}
-
-			SetBootMode(module, false);
-			Thread.Sleep(500);
-
 			try
 			{
+				var module = Modules?.FirstOrDefault(m => m.Type == type);
+				if (module == null)
+					throw new ModuleNotFoundException(type);
+
+
+				if (Firmwares?.Any(f => f.CheckModuleCompatibility(module)) != true)
+				{
+					throw new WelmeDorException($"Firmware for module {type} not found");
+				}
+
+				Connect();
+				OnTraceInfoReceived("Wait Alcobarier online");
+				WaitABARIsOnline();
+
+				SetSERVREGMode(true);
+
+				MemoryOperationWrapper(EraseMemoryInternal, module, MemoryArea.BASE);
+				MemoryOperationWrapper(WriteMemoryInternal, module, MemoryArea.BASE);
+				if (module.Type == ModuleType.ETHERNET)
+				{
+					MemoryOperationWrapper(EraseMemoryInternal, module, MemoryArea.ETHERNET_BOOT);
+					MemoryOperationWrapper(WriteMemoryInternal, module, MemoryArea.ETHERNET_BOOT);
+				}
+
+				SetBootMode(module, false);
+				Thread.Sleep(500);
+
+				try
+				{
+					SetSERVREGMode(false);
+				}
+				catch (Exception)
+				{
+					// ignored
+				}
+
+				OnTraceInfoReceived("Wait Alcobarier online");
+				Thread.Sleep(3500);
+
+				WaitABARIsOnline();
+				SetSERVREGMode(true);
+
+				// Erase and write of the bootloader are retried together, so a dropped cable never
+				// leaves it erased but not rewritten.
+				MemoryOperationWrapper(EraseMemoryInternal, WriteMemoryInternal, module, MemoryArea.BOOTLOAD);
 				SetSERVREGMode(false);
+
+				Thread.Sleep(3500);
+
+				OnTraceInfoReceived("Wait Alcobarier online");
+				WaitABARIsOnline();
+
+				_modules = GetDeviceConfiguration();
 			}
-			catch (Exception)
+			finally
 			{
-				// ignored
+				InMemoryProcessing = false;
 			}
-
-			OnTraceInfoReceived("Wait Alcobarier online");
-			Thread.Sleep(3500);
-
-			WaitABARIsOnline();
-			SetSERVREGMode(true);
-
-			// Erase and write of the bootloader are retried together, so a dropped cable never
-			// leaves it erased but not rewritten.
-			MemoryOperationWrapper(EraseMemoryInternal, WriteMemoryInternal, module, MemoryArea.BOOTLOAD);
-			SetSERVREGMode(false);
-
-			Thread.Sleep(3500);
-
-			OnTraceInfoReceived("Wait Alcobarier online");
-			WaitABARIsOnline();
-
-			_modules = GetDeviceConfiguration();
-
-			InMemoryProcessing = false;
 		}
 
 		/// <summary>
 		/// Keeps reconnecting and sending C_GETVER every 500 ms until the main module answers OK.
-		/// With no timeout it waits without limit.
+		/// With no timeout it waits without limit; a timeout ends the attempts.
 		/// </summary>
 		public void WaitABARIsOnline(int? timeout = null)
 		{
 			StatusCode? statusCode = null;
+			var timedOut = false;
 			var responceTask = new Task(() =>
 			{
-				while (true)
+				while (!timedOut)
 				{
 					try
 					{
@@ -356,11 +372,14 @@ namespace WelmeDor
 			});
 
 			responceTask.Start();
-			responceTask.Wait(timeout ?? -1);
+			timedOut = !responceTask.Wait(timeout ?? -1);
+			// After a timeout the attempt under way is let finish, so nothing touches the device
+			// once this returns.
+			if (timedOut)
+				responceTask.Wait();
 
-			// statusCode is set by any reply, so a reply with a non-OK code before the timeout
-			// still passes this check.
-			if (statusCode == null)
+			// Only an OK reply counts as online; any other reply before the timeout does not.
+			if (statusCode != Command.C_GETVER.MatchOkCode())
 				throw new WelmeDorException("Wait online timeout");
 		}
 
@@ -692,6 +711,7 @@ namespace WelmeDor
 						var val = MakeRequest(ModuleType.MAIN, Command.C_GETVER).GetStatusCode();
 						if (val == Command.C_GETVER.MatchOkCode())
 							return true;
+						_ftdi.Close();
 					}
 					catch
 					{
@@ -795,10 +815,13 @@ namespace WelmeDor
 		{
 			var orderedBytes = GetRequest(to, command, data);
 
-			SendRequest(orderedBytes);
-			var returnedBytes = GetResponse();
+			lock (_requestLock)
+			{
+				SendRequest(orderedBytes);
+				var returnedBytes = GetResponse();
 
-			return returnedBytes;
+				return returnedBytes;
+			}
 		}
 
 		/// <summary>
@@ -841,7 +864,7 @@ namespace WelmeDor
 			CancellationTokenSource ctSource = new();
 			var ct = ctSource.Token;
 
-			var timeOut = new System.Timers.Timer(1500);
+			using var timeOut = new System.Timers.Timer(1500);
 			timeOut.Elapsed += (s, e) => ctSource.Cancel();
 
 			uint rxCount = 0;

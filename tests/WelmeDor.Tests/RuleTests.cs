@@ -36,6 +36,8 @@ public class RuleTests
 		Assert.Equal(StatusCode.EA_BOOTLOAD_ERASE, Command.EC_BOOTLOAD_ERASE.MatchOkCode());
 		Assert.Equal(StatusCode.EA_OK, Command.C_DM_FIND.MatchOkCode());
 		Assert.Throws<NotImplementedException>(() => Command.EC_BOOT_COUNT.MatchOkCode());
+		Assert.Equal(StatusCode.EA_OK, StatusCode.EA_VER.MatchOkCode(Command.C_GETVER));
+		Assert.Equal(StatusCode.EA_ERR, StatusCode.EA_ERR.MatchOkCode(Command.C_GETVER));
 
 		StatusCode.EA_VER.ThrowIfZenlaliaIsNotOK("read version", Command.C_GETVER);
 		Assert.Throws<WelmeDorException>(() => StatusCode.EA_OK.ThrowIfZenlaliaIsNotOK("read version", Command.C_GETVER));
@@ -59,6 +61,9 @@ public class RuleTests
 		Assert.Single(new Module(ModuleType.MEASURE, 2, 0, Day).GetAlignData());
 		Assert.Null(new Module(ModuleType.MEASURE, 1, 0, Day).GetAlignData());
 		Assert.Null(new Module(ModuleType.MAIN, 1, 0, Day).GetAlignData());
+
+		Assert.Equal([0x18, 0xC6, 0x0E, 0x00], ModuleType.ETHERNET.GetModuleBytes());
+		Assert.Throws<WelmeDorException>(() => ModuleType.MEASURE.GetModuleBytes());
 	}
 
 	[Fact]

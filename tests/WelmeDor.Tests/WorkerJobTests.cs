@@ -82,6 +82,17 @@ public class WorkerJobTests
 	}
 
 	[Fact]
+	public void A_module_that_stops_answering_ends_validation_and_the_next_scan_reads_the_device_again()
+	{
+		var worker = Device.Plug();
+		worker.LoadFirmwaresFromFile(Device.Package(("eth.hex", Device.EthernetHex(2))));
+		File.WriteAllText(Device.Path, Device.Standard.Replace("ETHERNET", "BC01"));
+
+		Assert.Throws<ZenlaliaPowerDownException>(() => worker.ValidateBaseMemory(ModuleType.ETHERNET));
+		Assert.Equal([ModuleType.MAIN, ModuleType.MEASURE, ModuleType.BC01], worker.Modules.Select(m => m.Type));
+	}
+
+	[Fact]
 	public void Validate_of_a_measuring_board_1x_reads_the_16_bit_image()
 	{
 		var worker = Device.Plug(Device.Standard.Replace("MEASURE  version 02 01", "MEASURE  version 01 07"));
@@ -98,6 +109,9 @@ public class WorkerJobTests
 	public void Unplugging_the_idle_device_raises_connection_lost()
 	{
 		var worker = Device.Plug();
+		// A validation or write that fails does not keep the worker from watching the device.
+		Assert.Throws<ModuleNotFoundException>(() => worker.ValidateBaseMemory(ModuleType.BC01));
+		Assert.Throws<ModuleNotFoundException>(() => worker.WriteBaseMemory(ModuleType.BC01));
 		var reasons = new List<ZenlaliaWorker.ConnectionLostReason>();
 		Action<ZenlaliaWorker.ConnectionLostReason> lost = reasons.Add;
 		worker.ConnectionLostEvent += lost;
@@ -147,8 +161,10 @@ public class WorkerJobTests
 
 		Assert.Throws<WelmeDorException>(() => worker.WaitABARIsOnline(700));
 
-		// The wait goes on in the background until the device answers.
-		Device.Plug();
+		// The wait ends with its timeout: nothing connects to a device plugged in afterwards, so
+		// nothing is lost when it goes again.
+		File.WriteAllText(Device.Path, Device.Standard);
 		Thread.Sleep(1200);
+		Assert.False(Device.Unplug());
 	}
 }
