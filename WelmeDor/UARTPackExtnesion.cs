@@ -29,14 +29,11 @@ namespace WelmeDor
 		/// </summary>
 		public static StatusCode MatchOkCode(this StatusCode status, Command command)
 		{
-			var statusByte = (int)status;
-			if (statusByte == 0x80)
+			// A status byte of 0x80 always maps to EA_INVALID_DATA.
+			if (status == StatusCode.EA_INVALID_DATA)
 				return StatusCode.EA_INVALID_DATA;
 
-			// A status byte of 0x80 always maps to EA_INVALID_DATA.
-			int expectedResponse = (int)command.MatchOkCode();
-
-			if( statusByte != expectedResponse)
+			if( status != command.MatchOkCode())
 				return status;
 
 			return StatusCode.EA_OK;

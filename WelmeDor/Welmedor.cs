@@ -178,7 +178,7 @@ namespace WelmeDor
         {
             // A 5-byte version reply carries no subtype and defaults to EF. A sixth byte holds the
             // subtype.
-            EthernetModuleType = (EthernetModuleType)(versionInfo.Length == 5 ? 0 : versionInfo[5]);
+            EthernetModuleType = versionInfo.Length == 5 ? EthernetModuleType.EF : (EthernetModuleType)versionInfo[5];
         }
         public EthernetModule(EthernetModuleType ethType, string serialNumber, int majorVersion, int minorVersion, DateOnly firmwareDate) : base(ModuleType.ETHERNET, serialNumber, majorVersion, minorVersion, firmwareDate)
         {

@@ -455,7 +455,7 @@ namespace WelmeDor
 
 			OnTraceInfoReceived($"Start erase {memArea} memory for module: {module.Type}");
 			OnOperationStarted(operation, module.Type);
-			OnDataTransmitProgress(operation, 0, (uint)iterationCount);
+			OnDataTransmitProgress(operation, 0, iterationCount);
 
 			var request = GetRequest(module.Type, command, data);
 			for (uint i = 0; i < iterationCount; i++)
@@ -463,7 +463,7 @@ namespace WelmeDor
 				SendRequest(request);
 				GetResponse().GetStatusCode()
 					.ThrowIfZenlaliaIsNotOK($"erase {memArea} firmware {module.Type}", command);
-				OnDataTransmitProgress(operation, i + 1, (uint)iterationCount);
+				OnDataTransmitProgress(operation, i + 1, iterationCount);
 			}
 			OnOperationEnded(operation, module.Type);
 			OnTraceInfoReceived($"End erase {memArea} memory for module: {module.Type}");
@@ -536,9 +536,9 @@ namespace WelmeDor
 			}
 			catch
 			{
-				// A missing or silent MEASURE module is replaced by a placeholder of type 192
-				// (0xC0) with version 0.0 and date 2000-01-01.
-				measureModule = new Module((ModuleType)192, 0, 0, new DateOnly(2000, 1, 1));
+				// A missing or silent MEASURE module is replaced by a MEASURE placeholder with
+				// version 0.0 and date 2000-01-01.
+				measureModule = new Module(ModuleType.MEASURE, 0, 0, new DateOnly(2000, 1, 1));
 			}
 
 			OnTraceInfoReceived("Get BC-01 module configuration");
@@ -674,8 +674,7 @@ namespace WelmeDor
 			}
 			else
 			{
-				var result = ProbeAndConnectAbarDevice();
-				if (!result)
+				if (!ProbeAndConnectAbarDevice())
 					throw new ZenlaliaDeviceNotFoundException();
 			}
 
@@ -687,8 +686,7 @@ namespace WelmeDor
 
 		private uint GetAbarDeviceCount()
 		{
-			int count = GetDeviceList().Count(device => device.Description == FTDI_ZENLALIA_DESCRIPTION);
-			return (uint)count;
+			return (uint)GetDeviceList().Count(device => device.Description == FTDI_ZENLALIA_DESCRIPTION);
 		}
 
 		/// <summary>
@@ -708,8 +706,7 @@ namespace WelmeDor
 
 					try
 					{
-						var val = MakeRequest(ModuleType.MAIN, Command.C_GETVER).GetStatusCode();
-						if (val == Command.C_GETVER.MatchOkCode())
+						if (MakeRequest(ModuleType.MAIN, Command.C_GETVER).GetStatusCode() == Command.C_GETVER.MatchOkCode())
 							return true;
 						_ftdi.Close();
 					}
@@ -778,8 +775,7 @@ namespace WelmeDor
 
 		private bool CheckModule(ModuleType type)
 		{
-			var responce = MakeRequest(ModuleType.MAIN, Command.C_DM_FIND, new byte[] { (byte)type });
-			return responce.GetStatusCode() == StatusCode.EA_OK;
+			return MakeRequest(ModuleType.MAIN, Command.C_DM_FIND, new byte[] { (byte)type }).GetStatusCode() == StatusCode.EA_OK;
 		}
 
 		private void SetBootMode(Module module, bool isOn)
@@ -788,26 +784,22 @@ namespace WelmeDor
 			var command = isOn ? Command.EC_BOOT_IN : Command.EC_BOOT_OUT;
 
 			OnTraceInfoReceived("Send request BOOT_" + (isOn ? "IN" : "OUT"));
-			var responce = MakeRequest(module.Type, command, byteData);
-			responce.GetStatusCode().ThrowIfZenlaliaIsNotOK("request BOOT_" + (isOn ? "IN" : "OUT"), command);
+			MakeRequest(module.Type, command, byteData).GetStatusCode().ThrowIfZenlaliaIsNotOK("request BOOT_" + (isOn ? "IN" : "OUT"), command);
 			OnTraceInfoReceived("BOOT_" + (isOn ? "IN" : "OUT") + ": success");
 		}
 
 		private void SelectBootEthernet()
 		{
 			OnTraceInfoReceived("Send request SELECTBOOT");
-			var responce2 = MakeRequest(ModuleType.ETHERNET, Command.EC_BOOT_SELECTBOOT);
-			responce2.GetStatusCode().ThrowIfZenlaliaIsNotOK("request SELECTBOOT", Command.EC_BOOT_SELECTBOOT);
+			MakeRequest(ModuleType.ETHERNET, Command.EC_BOOT_SELECTBOOT).GetStatusCode().ThrowIfZenlaliaIsNotOK("request SELECTBOOT", Command.EC_BOOT_SELECTBOOT);
 		}
 
 		private void SetSERVREGMode(bool isOn)
 		{
-			var cmd = isOn ? Command.C_SERVREG : Command.C_SERVREG;
 			var arg = isOn ? new byte[] { 1 } : new byte[1];
 
 			OnTraceInfoReceived("Send request C_SERVREG " + (isOn ? "IN" : "OUT"));
-			var response = MakeRequest(ModuleType.MAIN, cmd, arg);
-			response.GetStatusCode().ThrowIfZenlaliaIsNotOK("request C_SERVREG " + (isOn ? "IN" : "OUT"), cmd);
+			MakeRequest(ModuleType.MAIN, Command.C_SERVREG, arg).GetStatusCode().ThrowIfZenlaliaIsNotOK("request C_SERVREG " + (isOn ? "IN" : "OUT"), Command.C_SERVREG);
 			OnTraceInfoReceived("C_SERVREG " + (isOn ? "IN" : "OUT") + ": success");
 		}
 
@@ -818,9 +810,7 @@ namespace WelmeDor
 			lock (_requestLock)
 			{
 				SendRequest(orderedBytes);
-				var returnedBytes = GetResponse();
-
-				return returnedBytes;
+				return GetResponse();
 			}
 		}
 
