@@ -17,7 +17,7 @@ public class DesignMainWindowViewModel : MainWindowViewModel
         var items = new List<Module>() { new SerialNumberModule(ModuleType.MAIN,"0001111",1,1,DateOnly.FromDateTime(DateTime.Now)), new EthernetModule(EthernetModuleType.EF,null,3,2,DateOnly.FromDateTime(DateTime.Now)), new Module(ModuleType.RS_485,2,3,DateOnly.FromDateTime(DateTime.Now)),new SerialNumberModule(ModuleType.BC01,"000222",1,1,DateOnly.FromDateTime(DateTime.Now))};
         // Each First call throws InvalidOperationException if no module in items has that type, so
         // every lookup needs a matching entry in items. The last item has no firmware, and the
-        // DIP485 firmware reuses the listed module instance itself rather than a separate copy.
+        // RS_485 firmware reuses the listed module instance itself rather than a separate copy.
         Modules.AddRange(new List<ModuleItem>()
         {
             new ModuleItem(items.First(m=>m.Type == ModuleType.MAIN), new HexFirmware(new SerialNumberModule(ModuleType.MAIN,"0001111",1,1,new DateOnly(2011,1,1)),null)),

@@ -85,7 +85,7 @@ namespace GUI.ViewModels
         {
             _logger = LogManager.GetCurrentClassLogger();
             _traceInfoBuffer = new List<string>();
-            ValidateFirmwareCommand = ReactiveCommand.CreateFromTask<ModuleItem>(ValidateFrimware);
+            ValidateFirmwareCommand = ReactiveCommand.CreateFromTask<ModuleItem>(ValidateFirmware);
             WriteFirmwareCommand = ReactiveCommand.CreateFromTask<ModuleItem>(WriteFirmware);
             ScanDeviceCommand = ReactiveCommand.Create(ScanDevice);
             LoadFirmwareCommand = ReactiveCommand.Create(LoadFirmware);
@@ -201,7 +201,7 @@ namespace GUI.ViewModels
         /// A null result means the worker threw; this is reported as a critical error instead of a
         /// pass or fail.
         /// </summary>
-        private async Task<Unit> ValidateFrimware(ModuleItem item)
+        private async Task<Unit> ValidateFirmware(ModuleItem item)
         {
             if (item.FirmwareState == FirmwareState.NO)
             {

@@ -26,9 +26,9 @@ namespace GUI.Views
             // handlers do not stack up on reactivation.
             this.WhenActivated(d => d(ViewModel!.FirmwarePath.RegisterHandler(async interaction =>
             {
-                var topLevel = GetTopLevel(this)?.StorageProvider;
+                var storageProvider = GetTopLevel(this)?.StorageProvider;
 
-                var result = await topLevel!.OpenFilePickerAsync( new FilePickerOpenOptions()
+                var result = await storageProvider!.OpenFilePickerAsync( new FilePickerOpenOptions()
                 {
                     Title             = Application.Current.Resources["wndChoseFirmwareTitle"].ToString(),
                     AllowMultiple     = false,
@@ -40,10 +40,10 @@ namespace GUI.Views
             })));
 
 
-            this.WhenActivated(d => { ViewModel.InfoBlock        = this.FindControl<TextBlock>("infoBlock"); });        // passing institutionalized control to view model
-            this.WhenActivated(d => { ViewModel.WarningInfoBlock = this.FindControl<TextBlock>("warningInfoBlock"); }); // passing institutionalized control to view model
-            this.WhenActivated(d => { ViewModel.ScanCompletedImg = this.FindControl<Image>("scanCompletedImg"); });       // passing institutionalized control to view model
-            this.WhenActivated(d => { ViewModel.ProgressBar      = this.FindControl<ProgressBar>("progressBar"); });     // passing institutionalized control to view model
+            this.WhenActivated(d => { ViewModel.InfoBlock        = this.FindControl<TextBlock>("infoBlock"); });        // passing initialized control to view model
+            this.WhenActivated(d => { ViewModel.WarningInfoBlock = this.FindControl<TextBlock>("warningInfoBlock"); }); // passing initialized control to view model
+            this.WhenActivated(d => { ViewModel.ScanCompletedImg = this.FindControl<Image>("scanCompletedImg"); });       // passing initialized control to view model
+            this.WhenActivated(d => { ViewModel.ProgressBar      = this.FindControl<ProgressBar>("progressBar"); });     // passing initialized control to view model
 
             // OfType is deferred, so every enumeration of CriticalInputs walks the visual tree
             // again and also picks up row buttons the DataGrid creates later.
@@ -62,7 +62,7 @@ namespace GUI.Views
 
             this.WhenActivated(d => { d(ViewModel!.ChooseFirmwareAlert.RegisterHandler(async interaction =>
             {
-                var dialog = new InfoWindow { Message = interaction.Input.ToString()};
+                var dialog = new InfoWindow { Message = interaction.Input};
                 dialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                 await dialog.ShowDialog(this); // open a new window
 
